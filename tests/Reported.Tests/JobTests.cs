@@ -83,6 +83,9 @@ namespace ReportedApp.Tests
                 Assert.True(new FileInfo(Path.Combine(data, file)).Length > 0, file);
             string report = Directory.GetFiles(Path.Combine(data, "Site", "reports"), "*.html").Single();
             Assert.Contains(Environment.MachineName, File.ReadAllText(report));
+            // the registry is not there off Windows: that part says so and the others still come
+            Assert.Contains("Programs that start with Windows</b>: could not be read", File.ReadAllText(report));
+            Assert.Contains("Free space</b>: read", File.ReadAllText(report));
             Assert.Contains("selftest: message scan", File.ReadAllText(Path.Combine(data, "log.txt")));
         }
 
