@@ -13,6 +13,7 @@ namespace ReportedApp.Tests
     public class JobTests : IDisposable
     {
         private static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+        private static readonly string StartScript = Path.Combine(Root, "stubs", "start");
         private const string ScanButton = "#pcWeb .appcard .btn";
 
         private readonly string data = Path.Combine(Path.GetTempPath(), "reported-" + Guid.NewGuid().ToString("N"));
@@ -59,14 +60,14 @@ namespace ReportedApp.Tests
         [Fact]
         public async Task StartShowsTheVersion()
         {
-            Start(Path.Combine(Root, "stubs", "start"), "", Root);
+            Start(StartScript, "", Root);
             await Page();
         }
 
         [Fact]
         public async Task OutlookThatIsNotRunningAsksToOpenIt()
         {
-            Start(Path.Combine(Root, "stubs", "start"), "", Root);
+            Start(StartScript, "", Root);
             IPage page = await Page();
             await page.EvaluateExpressionAsync("go('email')");
             await page.ClickAsync("#email .btn");
@@ -77,15 +78,15 @@ namespace ReportedApp.Tests
         public void SelfTestChecksThisPcAndSavesPictures()
         {
             string picture = Path.Combine(data, "s.png");
-            Start(Path.Combine(Root, "stubs", "start"), "--selftest " + picture, Root);
+            Start(StartScript, "--selftest " + picture, Root);
             Assert.True(app.WaitForExit(3 * 60 * 1000));
             foreach (string file in new[] { "s-start.png", "s.png", "s-pc.png" })
                 Assert.True(new FileInfo(Path.Combine(data, file)).Length > 0, file);
-            string report = Directory.GetFiles(Path.Combine(data, "Site", "reports"), "*.html").Single();
-            Assert.Contains(Environment.MachineName, File.ReadAllText(report));
+            string report = File.ReadAllText(Directory.GetFiles(Path.Combine(data, "Site", "reports"), "*.html").Single());
+            Assert.Contains(Environment.MachineName, report);
             // the registry is not there off Windows: that part says so and the others still come
-            Assert.Contains("Programs that start with Windows</b>: could not be read", File.ReadAllText(report));
-            Assert.Contains("Free space</b>: read", File.ReadAllText(report));
+            Assert.Contains("Programs that start with Windows</b>: could not be read", report);
+            Assert.Contains("Free space</b>: read", report);
             Assert.Contains("selftest: message scan", File.ReadAllText(Path.Combine(data, "log.txt")));
         }
 
@@ -99,10 +100,10 @@ namespace ReportedApp.Tests
             await page.ClickAsync(ScanButton);
             await Shows(page, "Windows would not let the check run. Nothing on this computer was changed.");
             await page.ClickAsync(ScanButton);
-            string log = Path.Combine(data, "log.txt");
-            for (int i = 0; i < 100 && File.ReadAllLines(log).Count(l => l.Contains(" scan: ")) < 2; i++)
+            Func<int> scans = () => File.ReadAllLines(Path.Combine(data, "log.txt")).Count(l => l.Contains(" scan: "));
+            for (int i = 0; i < 100 && scans() < 2; i++)
                 await Task.Delay(100);
-            Assert.Equal(2, File.ReadAllLines(log).Count(l => l.Contains(" scan: ")));
+            Assert.Equal(2, scans());
         }
     }
 }
