@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Microsoft.Web.WebView2.Core;
@@ -59,7 +60,7 @@ namespace ReportedApp
             Load += async delegate { await Start(); };
         }
 
-        private async System.Threading.Tasks.Task Start()
+        private async Task Start()
         {
             try
             {
@@ -112,12 +113,12 @@ namespace ReportedApp
                 core.NavigationCompleted += async delegate(object s, CoreWebView2NavigationCompletedEventArgs e)
                 {
                     Log("selftest: page loaded, success=" + e.IsSuccess);
-                    await System.Threading.Tasks.Task.Delay(1800);
+                    await Task.Delay(1800);
                     if (web.Source.AbsolutePath.StartsWith("/reports/", StringComparison.OrdinalIgnoreCase))
                     {
                         await SavePicture(selfTest);
                         await core.ExecuteScriptAsync("go('pc')");
-                        await System.Threading.Tasks.Task.Delay(1200);
+                        await Task.Delay(1200);
                         await SavePicture(selfTest.Replace(".png", "-pc.png"));
                         Close();
                     }
@@ -160,7 +161,7 @@ namespace ReportedApp
             if (cmd == "outlook") { Post(ReadOutlookSelection()); return; }
         }
 
-        private async System.Threading.Tasks.Task Scan()
+        private async Task Scan()
         {
             scanning = true;
             string jsonFile = Path.Combine(DataDir, "last-check.json");
@@ -180,7 +181,7 @@ namespace ReportedApp
                     RedirectStandardOutput = true, RedirectStandardError = true
                 };
 
-                string result = await System.Threading.Tasks.Task.Run(delegate
+                string result = await Task.Run(delegate
                 {
                     using (Process process = Process.Start(info))
                     {
@@ -334,7 +335,7 @@ namespace ReportedApp
             catch { }
         }
 
-        private async System.Threading.Tasks.Task SavePicture(string file)
+        private async Task SavePicture(string file)
         {
             try
             {
