@@ -315,7 +315,7 @@ namespace ReportedApp
         {
             if (url == null) return;
             if (url.Equals(AllowedMail, StringComparison.OrdinalIgnoreCase) ||
-                url.StartsWith("mailto:support@pelvibex.com?", StringComparison.OrdinalIgnoreCase) ||
+                url.StartsWith(AllowedMail + "?", StringComparison.OrdinalIgnoreCase) ||
                 url.StartsWith(AllowedSite, StringComparison.OrdinalIgnoreCase))
             {
                 try { Process.Start(url); }
